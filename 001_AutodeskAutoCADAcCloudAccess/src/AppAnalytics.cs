@@ -6,14 +6,11 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Autodesk.AutoCAD.Ribbon;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Internal;
-using Autodesk.AutoCAD.Windows.Data;
-using Autodesk.AutoCAD.Windows.ToolPalette;
 using AcWin = System.Windows;
 using Exception = System.Exception;
 
@@ -1337,6 +1334,31 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
         public void SendLoginSuccess( bool bSuccess )
         {
+            if (!CipUtils.Instance().IsOperational())
+                return;
+
+            try
+            {
+                if (!SentPeopleProperties)
+                {
+                    SendPeopleProperties();
+                }
+                string sLoginSuccess = ( bSuccess ? PROPERTY_VALUE_TRUE : PROPERTY_VALUE_FALSE );
+
+                Dictionary<string, object> dProperties = new Dictionary<string, object>
+                {
+                    {PROPERTY_LOGIN_SUCCESS, sLoginSuccess},
+                };
+
+                Dictionary<string, string> dProperties2 = new Dictionary<string, string>
+                {
+                    {PROPERTY_LOGIN_SUCCESS, sLoginSuccess},
+                };
+
+                MixPanelSendProperties( EVENT_LOGIN, dProperties );
+                CipSendProperties(EVENT_LOGIN, dProperties2);
+            }
+            catch (Exception) { }
         }
 
 

@@ -7,7 +7,6 @@ using Autodesk.Windows;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 #if !WORKSPACE_INDEPENDENT
-using AcWindows;
 #endif
 namespace Autodesk.AutoCAD.AcCloudAccess
 {
@@ -87,7 +86,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         public static void checkFileSize(string file, long size)
         {
             var maxSize = new MaxFileSizeUtil();
-            if (size > (maxSize.MaxFileSizeAllowed() * 1024L) && !_warnedAboutSizeDwgs.Contains(file))
+            if (size > (maxSize.MaxFileSizeAllowed() * 1024L * 1024L) && !_warnedAboutSizeDwgs.Contains(file))
             {
                 Dictionary<String, String> map = new Dictionary<string, string>();
                 string szmax = maxSize.MaxFileSizeAllowed().ToString();

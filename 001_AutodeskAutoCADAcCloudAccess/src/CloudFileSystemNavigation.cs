@@ -1,12 +1,10 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using AcCloudFsMgd = AutodeskCloudFileSystem.NET.interop;
 using System.IO;
 
 using AcCloudFilesDialog.Interfaces;

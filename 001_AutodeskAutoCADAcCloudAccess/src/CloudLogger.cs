@@ -6,7 +6,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-using AcCloudFsMgd = AutodeskCloudFileSystem.NET.interop;
 
 namespace Autodesk.AutoCAD.AcCloudAccess
 {

@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.AcCloudAccess.Services;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,7 +9,6 @@ using System.IO;
 using System.Threading.Tasks;
 using AcCloudFilesDialog.Interfaces;
 
-using AcCloudFsMgd = AutodeskCloudFileSystem.NET.interop;
 using System.Diagnostics;
 
 namespace Autodesk.AutoCAD.AcCloudAccess
@@ -80,7 +78,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
             // An unhealthy token returns false, and because CurrentToken stays null the next call
             // retries.
-            if (token.ErrorState != OAuth2ErrorState.Healthy)
+            if (token.ErrorState != OAuth2Token.TokenErrorState.NoError)
             {
                 return false;
             }

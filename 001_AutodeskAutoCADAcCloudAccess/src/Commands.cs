@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Interop;
 
+[assembly: CommandClass(typeof(Autodesk.AutoCAD.AcCloudAccess.Commands))]
 
 namespace Autodesk.AutoCAD.AcCloudAccess
 {
@@ -16,12 +17,14 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         /// async void lets the command entry point return at once, but an exception thrown after
         /// the await is not observed by any caller.
         /// </summary>
+        [CommandMethod("OPENFROMWEBMOBILE", CommandFlags.Session)]
         public static async void OpenFromWebMobile()
         {
             OpenFromWebMobileCommand cmd = new OpenFromWebMobileCommand();
             await cmd.RunCommand();
         }
 
+        [CommandMethod("SAVETOWEBMOBILE", CommandFlags.Session)]
         public static async void SaveToWebMobile()
         {
             SaveToWebMobileCommand cmd = new SaveToWebMobileCommand();

@@ -33,7 +33,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             }
 
             CloudStorage.Instance.InitCCFS();
-            CloudStorage.Instance.Storage.setReachability(AutodeskCloudFileSystem.NET.interop.CCFSReachability.CCFS_Offline);
+            CloudStorage.Instance.Storage.setReachability(AcCloudFsMgd.CCFSReachability.CCFS_Offline);
             // The token is cleared so that the next online check reconnects instead of reusing a
             // stale session.
             CloudStorage.Instance.CurrentToken = null;

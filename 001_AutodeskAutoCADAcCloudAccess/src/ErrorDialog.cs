@@ -14,7 +14,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
     /// </summary>
     public class ErrorDialog : IErrorDialog
     {
-        public ErrorDialogResult ShowErrorDialog(Exception ex)
+        public ErrorDialogResult ShowErrorDialog(System.Exception ex)
         {
             if (ex != null)
             {

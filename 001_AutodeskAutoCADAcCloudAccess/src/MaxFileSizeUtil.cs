@@ -1,8 +1,8 @@
 namespace Autodesk.AutoCAD.AcCloudAccess
 {
     /// <summary>
-    /// Size limits are in megabytes; checkFileSize multiplies by 1024 and compares the result with
-    /// the file size.
+    /// Size limits are in megabytes; checkFileSize multiplies by 1024 * 1024 and compares the result
+    /// with the file size in bytes.
     /// </summary>
     internal class MaxFileSizeUtil
     {

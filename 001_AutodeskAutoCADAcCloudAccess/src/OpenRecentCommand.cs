@@ -44,7 +44,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 			// Not signed in aborts outright; offline only proceeds if the user agrees to open the
 			// drawing offline.
 			var status = await ConnectionHelper.EnforceConnectivityOrGoOfflineAsync();
-			if ( status == ConnectionHelper.ConnectionStatus.NotSignedIn )
+			if ( status == ConnectionHelper.ConnectionStatus.No )
 			{
 				AppUI.ShowTaskDialog( "AcWebMob.Generic.NotSignedIn" );
 				return;
@@ -111,12 +111,12 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
 				OpenFromWebMobileCommand.OpenDrawingInEditor( fileContext );
 			}
-			catch ( Autodesk.AutoCAD.AcCloudFsMgd.CCFSCloudFileContextException ex )
+			catch ( AcCloudFsMgd.CCFSCloudFileContextException ex )
 			{
 				var details = ErrorTools.GetExceptionDetails( ex );
 				LogAndShowFileNotFound( "OpenRecent failed.", details );
 			}
-			catch ( Autodesk.AutoCAD.AcCloudFsMgd.CCFSCloudStorageException ex )
+			catch ( AcCloudFsMgd.CCFSCloudStorageException ex )
 			{
 				var details = ErrorTools.GetExceptionDetails(ex);
 				LogAndShowFileNotFound( "OpenRecent failed.", details );

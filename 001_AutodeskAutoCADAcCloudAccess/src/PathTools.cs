@@ -2,8 +2,8 @@ using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using AcCloudFs = Autodesk.AutoCAD.AcCloudFsMgd;
-using AcCloudFd = Autodesk.AutoCAD.AcCloudFilesDialog;
+using AcCloudFs = AcCloudFsMgd;
+using AcCloudFd = AcCloudFilesDialog;
 
 namespace Autodesk.AutoCAD.AcCloudAccess
 {

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Interop;
-using Autodesk.AutoCAD.AcCloudFilesDialog;
-using Autodesk.AutoCAD.AcCloudFilesDialog.Interfaces;
+using AcCloudFilesDialog;
+using AcCloudFilesDialog.Interfaces;
 
 namespace Autodesk.AutoCAD.AcCloudAccess
 {
@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         /// <summary>
         /// Maps each dialog string name to its localized resource text.
         /// </summary>
-        public string GetString(Autodesk.AutoCAD.AcCloudFilesDialog.Interfaces.DialogLocalizationStringNames stringName)
+        public string GetString(AcCloudFilesDialog.Interfaces.DialogLocalizationStringNames stringName)
         {
             switch (stringName)
             {

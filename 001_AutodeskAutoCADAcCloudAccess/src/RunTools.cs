@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Autodesk.AutoCAD.AcCloudFsMgd;
+using AcCloudFsMgd;
 
 namespace Autodesk.AutoCAD.AcCloudAccess
 {

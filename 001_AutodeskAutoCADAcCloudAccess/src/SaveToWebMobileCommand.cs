@@ -145,7 +145,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                             ExecuteSaveCommand(args);
                             return;
                         }
-                        else if (Application.IsFileLocked(strLocalPath))
+                        else if (App.IsFileLocked(strLocalPath))
                         {
                             Dictionary<string, string> nameTranslationTable = new Dictionary<string, string>();
                             nameTranslationTable.Add("Filename", Path.GetFileName(strLocalPath));

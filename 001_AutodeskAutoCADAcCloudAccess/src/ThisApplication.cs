@@ -88,7 +88,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     }
                 }
             }
-            catch (Exception)
+            catch (System.Exception)
             {
             }
         }

@@ -1,6 +1,6 @@
 using AcCloudFilesDialog.Interfaces;
 using Autodesk.AutoCAD.Runtime;
-using CloudFileSystemNavigation;
+using static Autodesk.AutoCAD.AcCloudAccess.CloudFileSystemNavigation;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -18,8 +18,6 @@ using AcCloudFilesDialog;
 using SynchronizationContext = Autodesk.AutoCAD.Runtime.SynchronizationContext;
 using System.Net.Http;
 using System.Threading.Channels;
-using AcWindows;
-using Autodesk.AcCloudAccess.CloudStatus;
 using Autodesk.AutoCAD.Internal;
 
 namespace Autodesk.AutoCAD.AcCloudAccess

@@ -1,5 +1,5 @@
 using Autodesk.AutoCAD.AcCloudAccess;
-using Autodesk.AutoCAD.AcCloudAccess.CloudFileSystemNavigation;
+using static Autodesk.AutoCAD.AcCloudAccess.CloudFileSystemNavigation;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Internal;
 using AcCloudFilesDialog.Interfaces;
@@ -14,7 +14,7 @@ internal class DMFilesHandlers
     {
         try
         {
-            return await CloudStorage.Instance.FileSystemNavigation.ListFolderAsync();
+            return await CloudStorage.Instance.FileSystemNavigation.ListFolderAsync(null);
         }
         catch
         {
