@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class PluginTests
+    public class PluginTests : HostTest
     {
         /// <summary>
         /// Loads the bundle's assemblies on their own, as a freshly started host does.
