@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Autodesk.AutoCAD.AcCloudAccess;
 using Autodesk.AutoCAD.AcCloudAccess.Services;
 using Autodesk.AutoCAD.Internal;
@@ -25,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public void The_token_reports_no_error_login_needed_or_an_unknown_error()
+        public async Task The_token_reports_no_error_login_needed_or_an_unknown_error()
         {
             var services = new AutoCADServicesImpl();
             var token = services.GetOAuth2Token();
@@ -35,7 +36,7 @@ namespace Tests
             WSUtils.TokenFails = true;
             Assert.Equal(OAuth2Token.TokenErrorState.UnknownError, services.GetOAuth2Token().ErrorState);
             CloudStorage.Instance.CurrentToken = null;
-            Assert.False(CloudStorage.Instance.ConnectAsync().GetAwaiter().GetResult());
+            Assert.False(await CloudStorage.Instance.ConnectAsync());
 
             WSUtils.Logout();
             WSUtils.SignInFails = true;

@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A_kept_copy_takes_the_first_free_copy_name()
+        public async Task A_kept_copy_takes_the_first_free_copy_name()
         {
             Host.Put("Drive/CopyName/plan.dwg", "first");
             Host.Put("Drive/CopyName/Plan_Copy.dwg", "older copy");
@@ -98,7 +98,7 @@ namespace Tests
             Host.Put("Drive/CopyName/plan.dwg", "cloud");
             TaskDialog.Responder = dialog => { dialog.VerificationChecked = true; return 1002; };
 
-            new CloudFileContext(Host.Storage, Host.Item("Drive/CopyName/plan.dwg"), workPath).OpenAsync("test", null).GetAwaiter().GetResult();
+            await new CloudFileContext(Host.Storage, Host.Item("Drive/CopyName/plan.dwg"), workPath).OpenAsync("test", null);
 
             Assert.Equal("local", File.ReadAllText(Host.ServerFile("Drive/CopyName/plan_copy(1).dwg")));
         }

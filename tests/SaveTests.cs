@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using System.Linq;
 using AcCloudFsMgd;
 using Autodesk.AutoCAD.AcCloudAccess;
@@ -68,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A_conflict_on_commit_overwrites_the_cloud_version_or_cancels()
+        public async Task A_conflict_on_commit_overwrites_the_cloud_version_or_cancels()
         {
             Host.Put("Drive/SaveConflict/plan.dwg", "first");
             var context = Host.Download("Drive/SaveConflict/plan.dwg");
@@ -76,11 +77,11 @@ namespace Tests
             Host.Put("Drive/SaveConflict/plan.dwg", "cloud");
 
             TaskDialog.Responder = dialog => 2;
-            Assert.Throws<CCFSCloudConflictResolverException>(() => context.CommitAsync("test").GetAwaiter().GetResult());
+            await Assert.ThrowsAsync<CCFSCloudConflictResolverException>(() => context.CommitAsync("test"));
             Assert.Equal("cloud", File.ReadAllText(Host.ServerFile("Drive/SaveConflict/plan.dwg")));
 
             TaskDialog.Responder = dialog => 1001;
-            context.CommitAsync("test").GetAwaiter().GetResult();
+            await context.CommitAsync("test");
             Assert.Equal("local", File.ReadAllText(Host.ServerFile("Drive/SaveConflict/plan.dwg")));
             Assert.NotNull(Host.LastEvent("Save Drawing Conflict Replace").Waypoint);
         }
