@@ -18,7 +18,7 @@ namespace AcCloudFsMgd
     public enum CCFSACAD360Env { CCFS_ACAD360_prod, CCFS_ACAD360_qa }
 
     // The numbers are the internal codes that the errors carry in Data["InternalCode"].
-    public enum CCFSCloudStorageErrorCode { CCFSCloudStorageNotConnected = 1, CCFSCloudStorageOffline = 2, CCFSCloudStorageItemNotFound = 3, CCFSCloudStorageDownloadTimeout = 9 }
+    public enum CCFSCloudStorageErrorCode { CCFSCloudStorageNotConnected = 1, CCFSCloudStorageOffline = 2, CCFSCloudStorageDownloadTimeout = 9 }
 
     public enum CCFSCloudFileContextErrorCode { CCFSCloudFileContextUpToDate = 20, CCFSCloudFileContextNotFound = 21, CCFSCloudFileContextOffline = 22 }
 

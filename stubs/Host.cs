@@ -45,13 +45,11 @@ namespace Autodesk.AutoCAD.Runtime
         public CommandMethodAttribute(string globalName, CommandFlags flags = CommandFlags.Modal)
         {
             GlobalName = globalName;
-            Flags = flags;
         }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
-    public enum ErrorStatus { OK = 0, OtherError, InvalidInput, NullObjectId, FileNotFound }
+    public enum ErrorStatus { OtherError = 1, InvalidInput, NullObjectId, FileNotFound }
 
     public class Exception : System.Exception
     {
@@ -108,11 +106,9 @@ namespace Autodesk.AutoCAD.Runtime
 
     public class ProgressMeter : IDisposable
     {
-        public int Limit { get; private set; }
-        public int Position { get; private set; }
-        public void SetLimit(int max) => Limit = max;
-        public void Start(string displayString) => Position = 0;
-        public void MeterProgress() => Position++;
+        public void SetLimit(int max) { }
+        public void Start(string displayString) { }
+        public void MeterProgress() { }
         public void Stop() { }
         public void Dispose() { }
     }
@@ -133,7 +129,7 @@ namespace Autodesk.AutoCAD.Runtime
         }
     }
 
-    public class RegistryKey : IDisposable
+    public class RegistryKey
     {
         private readonly Dictionary<string, RegistryKey> _subKeys = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, object> _values = new(StringComparer.OrdinalIgnoreCase);
@@ -182,7 +178,6 @@ namespace Autodesk.AutoCAD.Runtime
         }
 
         public void Close() { }
-        public void Dispose() { }
     }
 }
 
@@ -252,7 +247,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public IntPtr Handle => IntPtr.Zero;
     }
 
-    public enum DocumentSaveFormat { Native, Dwg2018, Dxf2018 }
+    public enum DocumentSaveFormat { Native }
 
     public class DocumentCollection : IEnumerable<Document>
     {

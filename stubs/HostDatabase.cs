@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string MachineRegistryProductRootKey => @"Software\CadHost\R1.0\CadHost-1:409";
     }
 
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0 }
 
     public enum XrefStatus { NotAnXref, Resolved, Unloaded, Unreferenced, FileNotFound, Unresolved }
 
@@ -53,7 +53,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id.Target ?? throw new Runtime.Exception(ErrorStatus.NullObjectId);
         }
 
-        public void Commit() { }
         public void Dispose() { }
     }
 
@@ -126,7 +125,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBDictionaryEntry Current => _entries[_index];
         object IEnumerator.Current => Current;
-        public string Key => Current.Key;
         public ObjectId Value => Current.Value;
         public bool MoveNext() => ++_index < _entries.Count;
         public void Reset() => _index = -1;

@@ -40,20 +40,20 @@ namespace Tests
             Assert.Equal("The download timed out.", timeout.MainInstruction);
 
             TaskDialog.Shown.Clear();
-            RunTools.RunAction(() => throw new CCFSCloudStorageException(new CCFSCloudStorageError(CCFSCloudStorageErrorCode.CCFSCloudStorageItemNotFound, "no such item")));
+            RunTools.RunAction(() => throw new CCFSCloudStorageException(new CCFSCloudStorageError(CCFSCloudStorageErrorCode.CCFSCloudStorageOffline, "offline")));
             var general = Host.LastShown("AcWebMob.GeneralError");
             Assert.Equal("Error", general.WindowTitle);
             Assert.Equal("An unknown error occurred.", general.MainInstruction);
 
             var log = Path.Combine(Host.Root, "data", "Autodesk", "CloudDrawingsData", App.OnlineUsername, "AcCloudAccess.log");
             string text = "";
-            for (int i = 0; i < 50 && !text.Contains("CCFSCloudStorageItemNotFound(3)"); i++, Thread.Sleep(100))
+            for (int i = 0; i < 50 && !text.Contains("CCFSCloudStorageOffline(2)"); i++, Thread.Sleep(100))
             {
                 using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 text = reader.ReadToEnd();
             }
-            Assert.Contains("[ERROR] Message: no such item", text);
-            Assert.Contains("CCFSCloudStorageItemNotFound(3)", text);
+            Assert.Contains("[ERROR] Message: offline", text);
+            Assert.Contains("CCFSCloudStorageOffline(2)", text);
         }
 
         [Fact]
