@@ -526,16 +526,10 @@ namespace AcCloudFsMgd
         {
             _storage.RequireServer();
             Save();
-            CCFSCloudStorageVersion chosen;
-            if (_item.RemoteId != CCFSCloudStorage.NewItemRemoteId && File.Exists(_storage.ServerPath(_item))
-                && _storage.RemoteVersion(_item) is var remote && remote.Number != _storage.LocalVersion(_item, _workPath).Number)
-            {
-                chosen = await onConflict(_storage.LocalVersion(_item, _workPath), remote);
-            }
-            else
-            {
-                chosen = _storage.Upload(_item, _workPath);
-            }
+            var local = _storage.LocalVersion(_item, _workPath);
+            bool onServer = _item.RemoteId != CCFSCloudStorage.NewItemRemoteId && File.Exists(_storage.ServerPath(_item));
+            var remote = onServer ? _storage.RemoteVersion(_item) : null;
+            var chosen = remote != null && remote.Number != local.Number ? await onConflict(local, remote) : _storage.Upload(_item, _workPath);
             _storage.Synced(_item, _workPath, chosen.Number);
             _storage.SetItemUserProperty(_item, "LOCALPATH", _workPath);
         }
