@@ -251,13 +251,15 @@ namespace AcCloudFsMgd
             var pair = _client.FirstOrDefault(c => c.Value.RemoteId == server.RemoteId);
             if (pair.Value == null)
             {
-                pair = new KeyValuePair<long, ClientEntry>(_client.Count == 0 ? 1 : _client.Keys.Max() + 1,
+                pair = new KeyValuePair<long, ClientEntry>(NextId(),
                     new ClientEntry { RemoteId = server.RemoteId, IsFolder = isFolder });
                 _client[pair.Key] = pair.Value;
             }
             pair.Value.RelativePath = relativePath;
             return ToItem(pair.Key, pair.Value);
         }
+
+        private long NextId() => _client.Count == 0 ? 1 : _client.Keys.Max() + 1;
 
         private CCFSCloudStorageItem ToItem(long id, ClientEntry client)
         {
@@ -357,7 +359,7 @@ namespace AcCloudFsMgd
             RequireServer();
             lock (_lock)
             {
-                long id = _client.Count == 0 ? 1 : _client.Keys.Max() + 1;
+                long id = NextId();
                 var client = new ClientEntry { RemoteId = NewItemRemoteId, RelativePath = Path.Combine(folder.RelativePath, name), IsFolder = !isFile };
                 _client[id] = client;
                 SaveMeta();
