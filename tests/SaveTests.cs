@@ -1,4 +1,6 @@
 using System.IO;
+using System.IO.Compression;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Linq;
 using AcCloudFsMgd;
@@ -66,6 +68,43 @@ namespace Tests
 
             Assert.Equal("edited", File.ReadAllText(Host.ServerFile("Drive/Qsave/plan.dwg")));
             Assert.Equal("2", Host.Item("Drive/Qsave/plan.dwg").GetCustomProperty("version_id"));
+        }
+
+        [Fact]
+        public void A_saved_package_is_packed_again_around_the_edited_drawing()
+        {
+            Host.Open(Host.LocalFile("qpack/pack.dwg", "first"));
+            Host.Put("Drive/Qsave/pack.dwgzip", File.ReadAllBytes(Host.Package(Path.Combine(Host.Root, "local", "qpack", "out", "pack.dwgzip"))));
+            Host.Run(() =>
+            {
+                OpenFromWebMobileCommand.OpenDrawingInEditor(Host.Download("Drive/Qsave/pack.dwgzip"));
+                File.WriteAllText(Host.ActiveDocument.Name, "edited");
+
+                Host.ActiveDocument.Editor.Command("_QSAVE");
+            });
+
+            using var archive = ZipFile.OpenRead(Host.ServerFile("Drive/Qsave/pack.dwgzip"));
+            Assert.Equal("edited", new StreamReader(archive.GetEntry("hostdwg").Open()).ReadToEnd());
+        }
+
+        [Fact]
+        public void Offline_a_save_stays_on_this_computer_until_the_next_save_online()
+        {
+            typeof(AppUI).GetProperty("HasShownSaveOfflineWarning", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Host.Put("Drive/QsaveOffline/plan.dwg", "first");
+            var context = Host.Download("Drive/QsaveOffline/plan.dwg");
+            Host.Run(() => OpenFromWebMobileCommand.OpenDrawingInEditor(context));
+            File.WriteAllText(context.GetLocalPath(), "edited");
+
+            NetworkListManager.ConnectedOverride = false;
+            Host.Run(() => Host.ActiveDocument.Editor.Command("_QSAVE"));
+            Assert.NotNull(Host.LastShown("AcWebMob.Save.ConnectionError"));
+            Assert.Null(Host.LastShown("AcWebMob.GeneralError"));
+            Assert.Equal("first", File.ReadAllText(Host.ServerFile("Drive/QsaveOffline/plan.dwg")));
+
+            NetworkListManager.ConnectedOverride = null;
+            Host.Run(() => Host.ActiveDocument.Editor.Command("_QSAVE"));
+            Assert.Equal("edited", File.ReadAllText(Host.ServerFile("Drive/QsaveOffline/plan.dwg")));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using AcCloudFsMgd;
+using AcCloudFilesDialog.Extensions;
 using Autodesk.AutoCAD.AcCloudAccess.Services;
 using Autodesk.AutoCAD.ApplicationServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -194,6 +195,29 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
             await RunTools.RunActionAsync(async () =>
             {
+                // Offline the drawing stays saved on this computer, and the next save online
+                // commits it.
+                var status = await ConnectionHelper.EnforceConnectivityOrGoOfflineAsync();
+                if (status == ConnectionHelper.ConnectionStatus.Offline)
+                {
+                    AppUI.ShowOfflineSaveWarning();
+                    return;
+                }
+                if (status == ConnectionHelper.ConnectionStatus.No)
+                {
+                    AppUI.ShowTaskDialog(AppUI.AcWebMobSaveNotSignedInError);
+                    return;
+                }
+
+                // A package is packed again around the drawing that was just saved.
+                string path = context.GetLocalPath();
+                if (path.IsDrawingPackage())
+                {
+                    string dwgSource = null;
+                    SaveToWebMobileCommand.GatherDependencies(path, ref dwgSource);
+                    SaveToWebMobileCommand.CopyHostDwgAndCreateZip(path);
+                }
+
                 context.Save();
                 await context.CommitAsync(DateTime.Now.ToString(), doc);
             });
