@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.AcCloudAccess;
 using Autodesk.AutoCAD.AcCloudAccess.Services;
@@ -23,6 +24,22 @@ namespace Tests
             Assert.Equal("True", login.Attributes["Login Success"]);
             Assert.Equal("Desktop ARX", login.Attributes["Platform"]);
             Assert.Equal("Online", login.Attributes["Connectivity"]);
+
+            var user = Environment.GetEnvironmentVariable("STUB_SIGNIN_USER");
+            WSUtils.Logout();
+            Environment.SetEnvironmentVariable("STUB_SIGNIN_USER", "another-user");
+            try
+            {
+                WSUtils.Login();
+                Host.Run(async () => connected = await CloudStorage.Instance.ConnectAsync());
+
+                Assert.Equal("another-user", CloudStorage.Instance.OnlineUsername);
+                Assert.Equal(new AutoCADServicesImpl().GetOAuth2Token().Token, CloudStorage.Instance.CurrentToken.Token);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STUB_SIGNIN_USER", user);
+            }
         }
 
         [Fact]

@@ -35,6 +35,19 @@ namespace Tests
         }
 
         [Fact]
+        public void A_recent_drawing_whose_cloud_item_was_renamed_opens_under_the_new_name()
+        {
+            Host.Put("Drive/Renamed/plan.dwg", "drawing");
+            var oldPath = Path.Combine(Host.Root, "local", "renamed", "old.dwg");
+            new CloudFileContext(Host.Storage, Host.Item("Drive/Renamed/plan.dwg"), oldPath).OpenAsync("test", null).GetAwaiter().GetResult();
+
+            Host.Run(() => WebMobileRecentDocs.OpenCallback(oldPath));
+
+            Assert.NotEqual(Path.GetDirectoryName(oldPath), Path.GetDirectoryName(Host.ActiveDocument.Name));
+            Assert.Equal("plan.dwg", Path.GetFileName(Host.ActiveDocument.Name));
+        }
+
+        [Fact]
         public void Offline_the_local_copy_is_opened_when_the_user_agrees()
         {
             Host.Put("Drive/Offline/plan.dwg", "first");

@@ -13,21 +13,26 @@ namespace Tests
     public class ReportTests : HostTest
     {
         [Fact]
-        public void The_DM_file_lookup_gives_a_work_paths_remote_id_and_path_below_the_first_root()
+        public void The_DM_file_lookup_gives_a_work_paths_remote_id_and_path_below_the_first_root_or_from_another_root()
         {
             Host.Put("Drive/Lookup/Sub/plan.dwg", "drawing");
+            Host.Put("Shared/Lookup/plan.dwg", "drawing");
             var context = Host.Download("Drive/Lookup/Sub/plan.dwg");
+            var shared = Host.Download("Shared/Lookup/plan.dwg");
             var found = new DMFileData();
+            var foundShared = new DMFileData();
             var unknown = new DMFileData();
 
             Host.Run(() =>
             {
                 Assert.True(DMFileUtil.GetDMFileCallback(context.GetLocalPath().ToUpperInvariant(), found));
+                Assert.True(DMFileUtil.GetDMFileCallback(shared.GetLocalPath(), foundShared));
                 Assert.False(DMFileUtil.GetDMFileCallback(Path.Combine(Host.Root, "elsewhere.dwg"), unknown));
             });
 
             Assert.Equal(context.Item().RemoteId, found.mstrID);
             Assert.Equal("/Lookup/Sub/plan.dwg", found.mstrRelPath);
+            Assert.Equal("/Shared/Lookup/plan.dwg", foundShared.mstrRelPath);
             Assert.Null(unknown.mstrID);
         }
 

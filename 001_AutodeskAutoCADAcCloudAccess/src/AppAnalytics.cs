@@ -518,8 +518,10 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                                     order++;
 
                                     // Passing false asks for the xref database as it is now. When
-                                    // it is null, id, format and size keep the values from the
-                                    // previous xref or their starting values.
+                                    // it is null, id, format and size stay empty.
+                                    sXrefId = "";
+                                    sXrefFormat = "";
+                                    nXrefSize = 0;
                                     Database xdb = nodBTblRec.GetXrefDatabase( false );
                                     if ( xdb != null )
                                     {
@@ -924,7 +926,9 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         private bool HasWebMobileRegistryValue( string sValueName  )
         {
             string sProductName = HostApplicationServices.Current.MachineRegistryProductRootKey;
-            var webMobileKey = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey( sProductName ).OpenSubKey( WEBMOBILE_REGKEY );
+            var productKey = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey( sProductName );
+            var webMobileKey = productKey.OpenSubKey( WEBMOBILE_REGKEY );
+            productKey.Close();
             if ( webMobileKey == null )
             {
                 return false;
@@ -934,6 +938,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             {
                 bHasValue = true;
             }
+            webMobileKey.Close();
             return bHasValue;
         }
 
@@ -1009,7 +1014,9 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             string sVer = "";
 
             string sProductName = HostApplicationServices.Current.MachineRegistryProductRootKey;
-            var webMobileKey = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey( sProductName ).OpenSubKey( WEBMOBILE_REGKEY, true );
+            var productKey = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey( sProductName );
+            var webMobileKey = productKey.OpenSubKey( WEBMOBILE_REGKEY, true );
+            productKey.Close();
             if ( webMobileKey != null )
             {
                 var oVer = webMobileKey.GetValue( WEBMOBAPPPACKAGEVERSION );
@@ -1017,6 +1024,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 {
                     sVer = Convert.ToString( oVer );
                 }
+                webMobileKey.Close();
             }
 
             return sVer;
@@ -1947,7 +1955,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     { "fra", "fr" },
                     { "hun", "hu" },
                     { "ita", "it" },
-                    { "jpn", "jp" },
+                    { "jpn", "ja" },
                     { "kor", "ko" },
                     { "plk", "pl" },
                     { "ptb", "pt" },

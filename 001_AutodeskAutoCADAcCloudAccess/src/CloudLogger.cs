@@ -41,8 +41,13 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     // GetConsumingEnumerable() on a BlockingCollection will enter a "wait" state until the CompleteAdding() method has been called.
                     foreach (string message in _logMessages.GetConsumingEnumerable())
                     {
-                        if (_fileLogger != null)
-                            _fileLogger.WriteLine(message);
+                        // A failed write loses that message only, and the queue is still drained.
+                        try
+                        {
+                            if (_fileLogger != null)
+                                _fileLogger.WriteLine(message);
+                        }
+                        catch { }
                     }
                 }
                 catch { } // the BlockingCollection will throw InvalidOperationExceptions when CompleteAdding() is called, be prepared to catch them.
@@ -59,9 +64,10 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             {
                 // by calling CompleteAdding() we cause any running task to complete and terminate successfully, handling exceptions for some reason
                 _logMessages.CompleteAdding();
+                // The consumer writes what is still queued before the writer is flushed and
+                // disposed.
+                _task.Wait();
 
-            // The flush and dispose can run while the consumer is still writing its last messages,
-            // and any exception that causes is swallowed by the catch.
             if (_fileLogger != null)
             {
                     _fileLogger.Flush();

@@ -57,8 +57,9 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         /// </summary>
         public async Task<bool> ConnectAsync()
         {
-            // Returns early only while the user is signed in and a token is held, and it does not
-            // compare the token.
+            // A change of user drops the old storage and token first. Returns early only while
+            // the user is signed in and a token is held, and it does not compare the token.
+            enforceSameLogin();
             if (IsConnected())
             {
                 return true;

@@ -156,9 +156,8 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 if (Internal.CipUtils.Instance() != null && Internal.CipUtils.Instance().IsOperational() == true)
                 {
                     Autodesk.AutoCAD.Runtime.Exception a360Ex = ex.GetBaseException() as Autodesk.AutoCAD.Runtime.Exception;
-                    // MdiActiveDocument can be null at this point, and then this line throws
-                    // before the rethrow.
-                    App.theApp.Analytics.SendOpenDrawingFailure(fileContext.GetLocalPath(), fileContext.Item(), Application.DocumentManager.MdiActiveDocument.Database,
+                    // MdiActiveDocument can be null at this point, and then no drawing is handed on.
+                    App.theApp.Analytics.SendOpenDrawingFailure(fileContext.GetLocalPath(), fileContext.Item(), Application.DocumentManager.MdiActiveDocument?.Database,
                         a360Ex != null ? a360Ex.ErrorStatus : Autodesk.AutoCAD.Runtime.ErrorStatus.OtherError);
                 }
 
@@ -274,19 +273,25 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 				//suppress the recent documents
 				Internal.WebMobileRecentDocs.SupressRecentDocuments(true);
 
-				//Open the package for program success.
-				// The call acedSyncFileOpen blocks until the editor is initialized, do not use in conjunction with CJ namespace
-				if ((short)Application.GetSystemVariable("*SDI") == 0)
-                {
-                    Application.DocumentManager.AppContextOpenDocument(targetPath);                
-                }
-				else
+				try
 				{
-					acedSyncFileOpen(targetPath, string.Empty);
+					//Open the package for program success.
+					// The call acedSyncFileOpen blocks until the editor is initialized, do not use in conjunction with CJ namespace
+					if ((short)Application.GetSystemVariable("*SDI") == 0)
+	                {
+	                    Application.DocumentManager.AppContextOpenDocument(targetPath);                
+	                }
+					else
+					{
+						acedSyncFileOpen(targetPath, string.Empty);
+					}
 				}
-
-				//reinstate the recent document and add item under Dwgzip extension
-				Internal.WebMobileRecentDocs.SupressRecentDocuments(false);
+				finally
+				{
+					//reinstate the recent document, even when the open fails
+					Internal.WebMobileRecentDocs.SupressRecentDocuments(false);
+				}
+				//add item under Dwgzip extension
 				// The recent-documents entry uses the original path, so a package is listed as its
 				// .dwgzip and not the extracted .dwg.
 				Internal.WebMobileRecentDocs.AddRecentDocument(path);

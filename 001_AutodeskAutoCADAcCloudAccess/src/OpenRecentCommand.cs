@@ -81,7 +81,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 				//when right clicking from the file dialog, we want to open the renamed file
 				if ( App.IsCloudItemRenamed( DwgPath, item ) )
 				{
-					App.theApp.GenerateWorkingPath( item.Name, false );
+					DwgPath = App.theApp.GenerateWorkingPath( item.Name, false );
 				}
 
                 //open a drawing package as dwg instead

@@ -213,7 +213,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         /// This is a helper function to call list folder function on cloud storage item
         /// </summary>
         /// <returns></returns>
-        protected static Task<List<IFileSystemItem>> GetRootFolders()
+        protected static async Task<List<IFileSystemItem>> GetRootFolders()
         {
             // Retries the listing until it succeeds or the error dialog returns Cancel; Cancel or
             // UserCanceledException yields an empty list.
@@ -221,18 +221,18 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             {
                 try
                 {
-                    return CloudStorage.Instance.FileSystemNavigation.ListFolderAsync(null);
+                    return await CloudStorage.Instance.FileSystemNavigation.ListFolderAsync(null);
                 }
                 catch (FileSystemNavigationException exp)
                 {
                     if (WebMobileCommand._errorDlg.ShowErrorDialog(exp) == ErrorDialogResult.Cancel)
                     {
-                        return Task.FromResult(new List<IFileSystemItem>());
+                        return new List<IFileSystemItem>();
                     }
                 }
                 catch (UserCanceledException)
                 {
-                    return Task.FromResult(new List<IFileSystemItem>());
+                    return new List<IFileSystemItem>();
                 }
             }
         }
@@ -279,6 +279,11 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 while (true)
                 {
                     CCFSCloudStorageItem parent = CloudStorage.Instance.Storage.getParentItem(curItem);
+                    // Under another root than the first, the walk ends at the top.
+                    if (parent == null)
+                    {
+                        break;
+                    }
                     // Inserting at the front orders the list root first: for a file in Root/A/B
                     // the walk visits B, A, Root and returns [Root, A, B]; the file itself is not
                     // included.

@@ -42,8 +42,9 @@ internal class DMFilesHandlers
         CCFSCloudStorageItem contentItem = items[0];
         fileData.mstrID = contentItem.RemoteId;
 
-        // Any listing failure yields an empty list, which ends here as false.
-        List<IFileSystemItem> roots = GetRootFolders().Result;
+        // Any listing failure yields an empty list, which ends here as false. The listing runs on
+        // the thread pool, so blocking here never waits for this thread's context to resume it.
+        List<IFileSystemItem> roots = Task.Run(GetRootFolders).Result;
         if (roots.Count < 1)
         {
             return false;
@@ -54,12 +55,13 @@ internal class DMFilesHandlers
 
         string fileName = contentItem.Name;
         // Walks up parents, prepending each name until the first root is reached; a file under
-        // root/A/B gives "/A/B/name".
+        // root/A/B gives "/A/B/name". Under another root, the walk ends at the top and the path
+        // starts with that root's name.
         while (true)
         {
             CCFSCloudStorageItem parent = CloudStorage.Instance.Storage.getParentItem(contentItem);
             contentItem = parent;
-            if (parent.Id == rootId)
+            if (parent == null || parent.Id == rootId)
             {
                 break;
             }
