@@ -31,7 +31,7 @@ namespace Tests
             try
             {
                 WSUtils.Login();
-                Host.Run(async () => connected = await CloudStorage.Instance.ConnectAsync());
+                Host.Run(() => CloudStorage.Instance.ConnectAsync());
 
                 Assert.Equal("another-user", CloudStorage.Instance.OnlineUsername);
                 Assert.Equal(new AutoCADServicesImpl().GetOAuth2Token().Token, CloudStorage.Instance.CurrentToken.Token);
