@@ -231,7 +231,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             SaveToWebMobileCommand cmd = new SaveToWebMobileCommand();
             if (callerData is Document doc)
             {
-                cmd.CurrentdDocument = doc;
+                cmd.CurrentDocument = doc;
             }
             cmd.SetCommandMode(SaveToWebMobileCommand.Mode.ResolveConflictSaveToNewDwgName);
             await cmd.RunCommand();

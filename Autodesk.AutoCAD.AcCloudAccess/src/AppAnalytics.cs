@@ -158,7 +158,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         private const string SUBSCRIPTION_FRIEND = "Autodesk Friend";
         private const string SUBSCRIPTION_BUNDLE = "Bundle";
         private const string SUBSCRIPTION_ERROR = "Error Subscription";
-        private const string SUBCRIPTION_UNDEFINED = "Undefined Subscription";
+        private const string SUBSCRIPTION_UNDEFINED = "Undefined Subscription";
         private const string SUBSCRIPTION_TFLEX = "T-Flex";
         private const string SUBSCRIPTION_TRIAL7 = "Trial 7 Days";
         private const string SUBSCRIPTION_PROTRIAL1MONTH = "~Pro Trial 1 Month";
@@ -174,7 +174,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         private const string SUBSCRIPTION_ESTORE_PRO_PLUS = "EStore - Pro Plus";
 
 
-        private Mixpanel.MixpanelClient _mixPlanelClient = null;
+        private Mixpanel.MixpanelClient _mixpanelClient = null;
 
         /// <summary>
         /// Uses the current culture's default format in UTC, so the stored first-launch text
@@ -706,7 +706,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 }
                 string sFileID = GetFileIdFromFileSDK( currentItem );
                 string sFileVersionID = GetFileVersionIdFromFileSDK( currentItem );
-                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name ); ;
+                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name );
                 string sFileOpenSource = GetFileOpenSourceFromFileSdk( currentItem );
                 string sOriginPlatform = GetOriginPlatformFromFileSDK( currentItem );
                 int nFileSize = GetFileSizeFromFileSDK( currentItem );
@@ -908,9 +908,9 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 if ( sDate.Length > 0 )
                 {
                     Int32 seconds = Convert.ToInt32( sDate );
-                    var epocTime = new System.DateTime( 1970, 1, 1 ).AddSeconds( seconds );
-                    epocTime = epocTime.ToLocalTime();
-                    sDate = epocTime.ToString();
+                    var epochTime = new System.DateTime( 1970, 1, 1 ).AddSeconds( seconds );
+                    epochTime = epochTime.ToLocalTime();
+                    sDate = epochTime.ToString();
                 }
             }
             catch ( Exception ) { }
@@ -952,10 +952,10 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
             if ( webMobileKey != null )
             {
-                var oOFC = webMobileKey.GetValue( sValueName );
-                if ( oOFC != null )
+                var oValue = webMobileKey.GetValue( sValueName );
+                if ( oValue != null )
                 {
-                    sValue = Convert.ToString( oOFC );
+                    sValue = Convert.ToString( oValue );
                 }
             }
 
@@ -1152,22 +1152,22 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             mSubscriptionTypeMap.Add("TRIAL_MIP_ACTIVE_WIN",  SUBSCRIPTION_TRIAL90 );
             mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_WIN",  SUBSCRIPTION_TRIAL30NEW );
             mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_OLD_WIN",  SUBSCRIPTION_TRIAL30EXISTING );
-            mSubscriptionTypeMap.Add("TRIAL_MIP_FREE_NEW_EXPERIMENT_30_DAYS",  SUBCRIPTION_UNDEFINED);
-            mSubscriptionTypeMap.Add( "TRIAL_MIP_ACTIVE_ANDROID", SUBCRIPTION_UNDEFINED);
-            mSubscriptionTypeMap.Add( "TRIAL_EXP_IOS_7_DAYS",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_IOS",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add("TRIAL_MIP_FREE_OLD_ANDROID",  SUBCRIPTION_UNDEFINED);
-            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_ANDROID", SUBCRIPTION_UNDEFINED);
-            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_OLD_IOS",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_EXPERIMENT_7_DAYS",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add( "TRIAL_MIP_ACTIVE_IOS",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add("TRIAL_MIP_FREE_NEW_EXPERIMENT_14_DAYS",  SUBCRIPTION_UNDEFINED);
-            mSubscriptionTypeMap.Add("TRIAL_EXP_EXTENDED_IOS_2_DAYS", SUBCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add("TRIAL_MIP_FREE_NEW_EXPERIMENT_30_DAYS",  SUBSCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add( "TRIAL_MIP_ACTIVE_ANDROID", SUBSCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add( "TRIAL_EXP_IOS_7_DAYS",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_IOS",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add("TRIAL_MIP_FREE_OLD_ANDROID",  SUBSCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_ANDROID", SUBSCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_OLD_IOS",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add( "TRIAL_MIP_FREE_NEW_EXPERIMENT_7_DAYS",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add( "TRIAL_MIP_ACTIVE_IOS",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add("TRIAL_MIP_FREE_NEW_EXPERIMENT_14_DAYS",  SUBSCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add("TRIAL_EXP_EXTENDED_IOS_2_DAYS", SUBSCRIPTION_UNDEFINED);
 
             // Bogus subscriptions
-            mSubscriptionTypeMap.Add( "ADSK_GRANTED_USERS_MAIN",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add( "ADSK_GRANTED_USERS_MAIN MIGRATION GRANT",  SUBCRIPTION_UNDEFINED );
-            mSubscriptionTypeMap.Add( "ADSK_GRANTED_USERS_MAIN CANCELLED MIGRATED",  SUBCRIPTION_UNDEFINED);
+            mSubscriptionTypeMap.Add( "ADSK_GRANTED_USERS_MAIN",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add( "ADSK_GRANTED_USERS_MAIN MIGRATION GRANT",  SUBSCRIPTION_UNDEFINED );
+            mSubscriptionTypeMap.Add( "ADSK_GRANTED_USERS_MAIN CANCELLED MIGRATED",  SUBSCRIPTION_UNDEFINED);
 
             // Cleared so that the first event after setup sends the user profile and creates the
             // analytics client.
@@ -1187,7 +1187,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         /// </summary>
         private void MixPanelSetUp()
         {
-            if ( _mixPlanelClient == null )
+            if ( _mixpanelClient == null )
             {
                 try
                 {
@@ -1205,7 +1205,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         /// </summary>
         private void MixPanelSendProperties(string sEventName, object properties)
         {
-            var task = Task.Run(async () => { await _mixPlanelClient.TrackAsync(sEventName, properties); });
+            _ = Task.Run(async () => { await _mixpanelClient.TrackAsync(sEventName, properties); });
         }
 
 
@@ -1248,14 +1248,12 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             string sStateName = CipStateName( sEventName );
             // The merged properties are copied into a separate dictionary before being handed to
             // the tracker.
-            Dictionary<string, string> besPropertesHack = new Dictionary<string, string>();
-            foreach (var gql in dCombinedProperties)
+            Dictionary<string, string> trackerProperties = new Dictionary<string, string>();
+            foreach (var property in dCombinedProperties)
             {
-                string key = gql.Key;
-                string value = gql.Value;
-                besPropertesHack.Add( key, value );
+                trackerProperties.Add( property.Key, property.Value );
             }
-            CipUtils.Instance().WaypointReachedWithAttributes( sWaypointName, sStateName, besPropertesHack );
+            CipUtils.Instance().WaypointReachedWithAttributes( sWaypointName, sStateName, trackerProperties );
         }
 
 
@@ -1274,7 +1272,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 Dictionary<string, string> dCommonProps = GetCommonProperties();
                 // Every MixPanelSendProperties call depends on this client. Before this line runs
                 // it is null.
-                _mixPlanelClient = new MixpanelClient( MIXPANEL_TOKEN, null, dCommonProps );
+                _mixpanelClient = new MixpanelClient( MIXPANEL_TOKEN, null, dCommonProps );
                 string sUserID = GetUserIdFromFileSDK();
                 string sUserName = GetUserName();
                 string sSubscriptionType = GetUserSubscriptionTypeFromFileSDK();
@@ -1329,8 +1327,8 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
                 // Set-once only writes properties the profile does not have yet, so registration
                 // date and first sign-in values from the first send are kept.
-                var task = Task.Run(async () => { await _mixPlanelClient.PeopleSetOnceAsync( propertiesForMixPanel ); });
-                var task1 = Task.Run(async () => { await _mixPlanelClient.PeopleUnionAsync( propertiesToUnion ); });
+                _ = Task.Run(async () => { await _mixpanelClient.PeopleSetOnceAsync( propertiesForMixPanel ); });
+                _ = Task.Run(async () => { await _mixpanelClient.PeopleUnionAsync( propertiesToUnion ); });
 
                 // Passes false because these keys overlap the common properties, and merging them
                 // would throw on the duplicate key.
@@ -1388,7 +1386,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 }
                 string sFileID = GetFileIdFromFileSDK( currentItem );
                 string sFileVersionID = GetFileVersionIdFromFileSDK( currentItem );
-                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name ); ;
+                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name );
                 string sFileOpenSource = GetFileOpenSourceFromFileSdk( currentItem );
                 string sOriginPlatform = GetOriginPlatformFromFileSDK( currentItem );
                 int nFileSize = GetFileSizeFromFileSDK( currentItem );
@@ -1473,7 +1471,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 string sOriginPlatform = GetOriginPlatformFromFileSDK( currentItem );
                 string sFileID = GetFileIdFromFileSDK( currentItem );
                 string sFileVersionID = GetFileVersionIdFromFileSDK( currentItem );
-                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name ); ;
+                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name );
                 string sFileOpenSource = GetFileOpenSourceFromFileSdk( currentItem );
                 int nFileSize = GetFileSizeFromFileSDK( currentItem );
                 string sErrorType = es.ToString();
@@ -1668,9 +1666,9 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 }
                 string sFileID = GetFileIdFromFileSDK( currentItem );
                 string sFileVersionID = GetFileVersionIdFromFileSDK( currentItem );
-                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name ); ;
+                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name );
                 int nFileSize = GetFileSizeFromFileSDK( currentItem );
-                string sHasDependencied = GetHasDependenciesFromDwg( db );
+                string sHasDependencies = GetHasDependenciesFromDwg( db );
                 string sNewSave = (GetFileIsNewItem(currentItem) ? PROPERTY_VALUE_SAVETYPE_NEW : PROPERTY_VALUE_SAVETYPE_SAVEAS );
 
                 int nXrefCount = XrefCount( db );
@@ -1688,7 +1686,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     {PROPERTY_FILE_VERSION_ID, sFileVersionID},
                     {PROPERTY_FILE_FORMAT, sFileFormat},
                     {PROPERTY_FILE_SIZE, nFileSize},
-                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencied},
+                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencies},
                     {PROPERTY_SAVE_TYPE, sNewSave},
                     {PROPERTY_CONTAINS_XREFS, sHasXrefs },
                     {PROPERTY_CONTAINS_STYLE_REFS, sHasStyleRefs },
@@ -1712,7 +1710,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     {PROPERTY_FILE_VERSION_ID, sFileVersionID},
                     {PROPERTY_FILE_FORMAT, sFileFormat},
                     {PROPERTY_FILE_SIZE, sFileSize},
-                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencied},
+                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencies},
                     {PROPERTY_SAVE_TYPE, sNewSave},
                     {PROPERTY_CONTAINS_XREFS, sHasXrefs },
                     {PROPERTY_CONTAINS_STYLE_REFS, sHasStyleRefs },
@@ -1749,12 +1747,12 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 }
                 string sFileID = GetFileIdFromFileSDK( currentItem );
                 string sFileVersionID = GetFileVersionIdFromFileSDK( currentItem );
-                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name ); ;
+                string sFileFormat = GetFileFormatFromFileSDK(currentItem.Name );
                 // Here File Size comes from the local drawing in thousands of bytes, not from the
                 // storage item as on the success path.
                 int nFileSize = GetFileSizeFromDwg( db.Filename );
                 string sNewSave = (GetFileIsNewItem(currentItem) ? PROPERTY_VALUE_SAVETYPE_NEW : PROPERTY_VALUE_SAVETYPE_SAVEAS );
-                string sHasDependencied = GetHasDependenciesFromDwg( db );
+                string sHasDependencies = GetHasDependenciesFromDwg( db );
 
                 int nXrefCount = XrefCount( db );
                 string sHasXrefs = ( nXrefCount > 0 ? PROPERTY_VALUE_TRUE : PROPERTY_VALUE_FALSE  );
@@ -1771,7 +1769,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     { PROPERTY_FILE_VERSION_ID, sFileVersionID},
                     {PROPERTY_FILE_FORMAT, sFileFormat},
                     {PROPERTY_FILE_SIZE, nFileSize},
-                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencied},
+                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencies},
                     {PROPERTY_SAVE_TYPE, sNewSave},
                     {PROPERTY_ERROR_TYPE, sError},
                     {PROPERTY_CONTAINS_XREFS, sHasXrefs },
@@ -1795,7 +1793,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     {PROPERTY_FILE_VERSION_ID, sFileVersionID},
                     {PROPERTY_FILE_FORMAT, sFileFormat},
                     {PROPERTY_FILE_SIZE, sFileSize},
-                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencied},
+                    {PROPERTY_HAS_DEPENDENCIES, sHasDependencies},
                     {PROPERTY_SAVE_TYPE, sNewSave},
                     {PROPERTY_ERROR_TYPE, sError},
                     {PROPERTY_CONTAINS_XREFS, sHasXrefs },

@@ -45,11 +45,11 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 int nRet = AppUI.ShowTaskDialog(AppUI.AcWebMobOpenVersionConflict, infoDict, out bRetainCopy);
                 // AppUI.ShowTaskDialog caches the user's choice for the lifetime of the current AutoCAD session
                 // but we don't want that in this case because we want to query the user each time.
-                var hekeys = Autodesk.Windows.TaskDialog.HideableDialogSettingsDictionary;
+                var hideableSettings = Autodesk.Windows.TaskDialog.HideableDialogSettingsDictionary;
                 // The remembered choice is removed, so the conflict dialog appears again on the
                 // next conflict.
-                if (hekeys.ContainsKey(AppUI.AcWebMobOpenVersionConflict)) {
-                    hekeys.Remove(AppUI.AcWebMobOpenVersionConflict);
+                if (hideableSettings.ContainsKey(AppUI.AcWebMobOpenVersionConflict)) {
+                    hideableSettings.Remove(AppUI.AcWebMobOpenVersionConflict);
                 }
 
                 // The unique name is looked up only when a copy will be kept, because the lookup

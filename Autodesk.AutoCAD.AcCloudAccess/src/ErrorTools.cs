@@ -30,16 +30,16 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         {
             // Splits on "\n" only, so any "\r" from "\r\n" line endings stays at the end of each
             // line. Throws if stackText is null; the extractor always passes a non-null string.
-            String[] sa = stackText.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            String[] stackLines = stackText.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             // always return a non-empty list
-            List<String> li = new List<String>();
-            if (sa.Length > 0) {
-                li.AddRange(sa);
+            List<String> details = new List<String>();
+            if (stackLines.Length > 0) {
+                details.AddRange(stackLines);
             } else {
-                li.Add("<empty StackTrace>");
+                details.Add("<empty StackTrace>");
             }
-            return li;
+            return details;
         }
 
         /// <summary>
@@ -210,36 +210,36 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
                 // If more types are introduced, implement similar "chains"
 
-                CCFSCloudConflictResolverError ceCcre = (ex as CCFSCloudConflictResolverException)?.getErrorCode();
-                if (ceCcre != null) {
+                CCFSCloudConflictResolverError resolverError = (ex as CCFSCloudConflictResolverException)?.getErrorCode();
+                if (resolverError != null) {
                     content = new CloudErrorContent()
                     {
-                        CodeText = ceCcre.Code.ToString(),
-                        CodeValue = (Convert.ToInt32(ceCcre.Code)).ToString(),
-                        Data = ceCcre.Data,
-                        Message = ceCcre.Message
+                        CodeText = resolverError.Code.ToString(),
+                        CodeValue = (Convert.ToInt32(resolverError.Code)).ToString(),
+                        Data = resolverError.Data,
+                        Message = resolverError.Message
                     };
                 } else {
 
-                    CCFSCloudFileContextError ceCcfcfe = (ex as CCFSCloudFileContextException)?.getErrorCode();
-                    if (ceCcfcfe != null) {
+                    CCFSCloudFileContextError fileContextError = (ex as CCFSCloudFileContextException)?.getErrorCode();
+                    if (fileContextError != null) {
                         content = new CloudErrorContent()
                         {
-                            CodeText = ceCcfcfe.Code.ToString(),
-                            CodeValue = (Convert.ToInt32(ceCcfcfe.Code)).ToString(),
-                            Data = ceCcfcfe.Data,
-                            Message = ceCcfcfe.Message
+                            CodeText = fileContextError.Code.ToString(),
+                            CodeValue = (Convert.ToInt32(fileContextError.Code)).ToString(),
+                            Data = fileContextError.Data,
+                            Message = fileContextError.Message
                         };
                     } else {
 
-                        CCFSCloudStorageError ceCcfcse = (ex as CCFSCloudStorageException)?.getErrorCode();
-                        if (ceCcfcse != null) {
+                        CCFSCloudStorageError storageError = (ex as CCFSCloudStorageException)?.getErrorCode();
+                        if (storageError != null) {
                             content = new CloudErrorContent()
                             {
-                                CodeText = ceCcfcse.Code.ToString(),
-                                CodeValue = (Convert.ToInt32(ceCcfcse.Code)).ToString(),
-                                Data = ceCcfcse.Data,
-                                Message = ceCcfcse.Message
+                                CodeText = storageError.Code.ToString(),
+                                CodeValue = (Convert.ToInt32(storageError.Code)).ToString(),
+                                Data = storageError.Data,
+                                Message = storageError.Message
                             };
                         }
                     }

@@ -82,12 +82,12 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
             // If the same item is already open in the editor, it is activated instead of being
             // downloaded again.
-            Document opendDrawingForSameItem = App.theApp.isDrawingAlreadyOpenedInEditor(localPath.ToLower(), fsItem.InternalItem);
+            Document openedDrawingForSameItem = App.theApp.isDrawingAlreadyOpenedInEditor(localPath.ToLower(), fsItem.InternalItem);
 
-            if (opendDrawingForSameItem != null)
+            if (openedDrawingForSameItem != null)
             {
                 // if already opened drawing is same for the selected one, simply make it as active drawing
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = opendDrawingForSameItem;
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = openedDrawingForSameItem;
             }
             else
             {

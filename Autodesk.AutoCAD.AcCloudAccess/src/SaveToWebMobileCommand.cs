@@ -24,7 +24,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
         public bool ResolveConflictDone { get; private set; } = false;
 
-        public Document CurrentdDocument { get; set; } = Application.DocumentManager.MdiActiveDocument;
+        public Document CurrentDocument { get; set; } = Application.DocumentManager.MdiActiveDocument;
 
         public void SetCommandMode(Mode mode)
         {
@@ -38,13 +38,13 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         {
             if (!(await ConnectionHelper.EnforceConnectivityAsync())) return;
 
-            List<IFileSystemItem> folder1 = await GetFolderPathForCurrentDocument();
-            if (folder1.Count < 1)
+            List<IFileSystemItem> folderPath = await GetFolderPathForCurrentDocument();
+            if (folderPath.Count < 1)
                 return;
 
             string filename = null;
-            if (PathTools.RemoveDrawingExtension(out filename, CurrentdDocument.Name) == true)
-                folder1.Add(new SimpleFileItem() { Name = filename });
+            if (PathTools.RemoveDrawingExtension(out filename, CurrentDocument.Name) == true)
+                folderPath.Add(new SimpleFileItem() { Name = filename });
 
             SaveResult res;
             try
@@ -54,7 +54,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 {
                     bReLoop = false;
                     res = GetCloudDialogService().ShowSaveDialog(CloudStorage.Instance.FileSystemNavigation,
-                        GetRcProxy(), GetErrorDlg(), folder1, GatherDependencies(CurrentdDocument?.Database, true));
+                        GetRcProxy(), GetErrorDlg(), folderPath, GatherDependencies(CurrentDocument?.Database, true));
             
                     if( res != null && res.PackageReferencedFiles) {
 
@@ -63,7 +63,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                         string strzipHostName = Path.ChangeExtension(res.FileName, ".dwg");
                         bool bHostNameExists = false, bDlgReferenceNameConflict = false;
                         string strReferenceConflictName = null;
-                        XrefNameConflict(CurrentdDocument?.Database, strzipHostName, 
+                        XrefNameConflict(CurrentDocument?.Database, strzipHostName, 
                             out bHostNameExists, out bDlgReferenceNameConflict, out strReferenceConflictName );
                         // A reference that shares the host's name would collide inside the
                         // package, so the dialog is shown again until another name is picked.
@@ -124,7 +124,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 if (res.SelectedFile == null) // no item selected, this is a new file
                 {
                     CloudFileSystemNavigation.CloudFileSystemItem folder = (res.SaveDirectory as CloudFileSystemNavigation.CloudFileSystemItem);
-                    item = (await CloudStorage.Instance.Storage.CreateItemAsync(folder.InternalItem, res.FileName, CurrentdDocument.Database.Filename, true)).Item;
+                    item = (await CloudStorage.Instance.Storage.CreateItemAsync(folder.InternalItem, res.FileName, CurrentDocument.Database.Filename, true)).Item;
                 }
                 else // selected item is in file system
                 {
@@ -203,7 +203,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             dwgzipStagingFolder = Path.Combine(strfolderName, "package");
         }
 
-        public static bool HasDepdencies(Database db)
+        public static bool HasDependencies(Database db)
         {
             return GatherDependencies(db, true);
         }
@@ -287,11 +287,11 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
                         await context.CommitAsync(System.DateTime.Now.ToString());
                         WebMobileRecentDocs.SupressRecentDocuments(false);
-                        App.theApp.AddCloudDocument(CurrentdDocument, context);
+                        App.theApp.AddCloudDocument(CurrentDocument, context);
                         Database db = Application.DocumentManager?.MdiActiveDocument?.Database;
 
                         App.theApp.Analytics.SendSaveDrawingSuccess(context.Item(), db, bPackageRefs);
-                        CurrentdDocument.CommandEnded -= handler;
+                        CurrentDocument.CommandEnded -= handler;
 
                         if (filediaoff != null)
                             filediaoff.Dispose();
@@ -304,7 +304,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     return;
                 });
 
-                CurrentdDocument.CommandEnded += handler;
+                CurrentDocument.CommandEnded += handler;
 
                 string format = string.Empty;
                 //_2018 is the most recent format this client supports
@@ -330,7 +330,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                     if (File.Exists(bPackageRefs ? strDwgSource : strPath))
                         strBuilder.Append("y\n");
                     
-                    CurrentdDocument.SendStringToExecute(strBuilder.ToString(), false, false, false);
+                    CurrentDocument.SendStringToExecute(strBuilder.ToString(), false, false, false);
                 }
                 else
                 {
@@ -356,7 +356,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 Application.DocumentManager.ExecuteInCommandContextAsync((obj) => {
                     using (new SysvarOff("CMDECHO"))
                     {
-                        CurrentdDocument.Editor.Command(cmdArgs.ToArray());
+                        CurrentDocument.Editor.Command(cmdArgs.ToArray());
                         return Task.Delay(0);
                     }
                 }, null).GetAwaiter().GetResult();
@@ -367,7 +367,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                 {
                     // Not awaited: in document context the command is only queued, and CMDECHO may
                     // be restored before it runs.
-                    CurrentdDocument.Editor.CommandAsync(cmdArgs.ToArray());
+                    CurrentDocument.Editor.CommandAsync(cmdArgs.ToArray());
                 }
             }
         }
@@ -497,17 +497,17 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                                 Database xrefDb = node.Database;
                                 string strPath = xrefDb.Filename;
                                 string strDbFilename = Path.GetFileName(strPath);
-                                string strSrcFileItem = Path.Combine(dwgZipFolder, strDbFilename);
+                                string strDstPath = Path.Combine(dwgZipFolder, strDbFilename);
 
                                 GatherDependencies(xrefDb, false, dwgZipFolder, true);
 
                                 // Files are keyed by name alone, so the first one copied wins when
                                 // two sources share a name. The read-only flag is cleared so
                                 // Directory.Delete can remove the staging folder later.
-                                if (!System.IO.File.Exists(strSrcFileItem))
+                                if (!System.IO.File.Exists(strDstPath))
                                 {
-                                    System.IO.File.Copy(strPath, strSrcFileItem);
-                                    System.IO.File.SetAttributes(strSrcFileItem, File.GetAttributes(strSrcFileItem) & ~FileAttributes.ReadOnly);
+                                    System.IO.File.Copy(strPath, strDstPath);
+                                    System.IO.File.SetAttributes(strDstPath, File.GetAttributes(strDstPath) & ~FileAttributes.ReadOnly);
                                 }
                             }
                         }
@@ -535,12 +535,12 @@ namespace Autodesk.AutoCAD.AcCloudAccess
 
                                 string strPath = def.ActiveFileName;
                                 string strDbFilename = Path.GetFileName(strPath);
-                                string strSrcFileItem = Path.Combine(dwgZipFolder, strDbFilename);
+                                string strDstPath = Path.Combine(dwgZipFolder, strDbFilename);
 
-                                if (!System.IO.File.Exists(strSrcFileItem))
+                                if (!System.IO.File.Exists(strDstPath))
                                 {
-                                    System.IO.File.Copy(strPath, strSrcFileItem);
-                                    System.IO.File.SetAttributes(strSrcFileItem, File.GetAttributes(strSrcFileItem) & ~FileAttributes.ReadOnly);
+                                    System.IO.File.Copy(strPath, strDstPath);
+                                    System.IO.File.SetAttributes(strDstPath, File.GetAttributes(strDstPath) & ~FileAttributes.ReadOnly);
 
                                 }
                             }

@@ -16,10 +16,10 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         {
             _sysvar = sysvar;
 
-            int fileDiaSysVar = Convert.ToInt32(Application.GetSystemVariable(_sysvar));
-            if( fileDiaSysVar == 1)
+            int sysvarValue = Convert.ToInt32(Application.GetSystemVariable(_sysvar));
+            if( sysvarValue == 1)
             {
-                _originalVal = fileDiaSysVar;
+                _originalVal = sysvarValue;
                 Application.SetSystemVariable(_sysvar, 0);
             }
         }
