@@ -6,8 +6,6 @@ using System.IO.Compression;
 using Autodesk.Windows;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
-#if !WORKSPACE_INDEPENDENT
-#endif
 namespace Autodesk.AutoCAD.AcCloudAccess
 {
     class AppUI
@@ -60,8 +58,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
         {
             TaskDialog td = TaskDialog.CreateFromFile(
                 new Uri("/AcCloudAccess;component/Resources/Taskdialogs.xaml", UriKind.Relative), id, map);
-            int res = 0;
-            return td.Show(AcApplication.MainWindow.Handle, out bVerification, out res);
+            return td.Show(AcApplication.MainWindow.Handle, out bVerification, out _);
         }
 
         private static bool HasShownSaveOfflineWarning { get; set; } = false;

@@ -86,8 +86,7 @@ namespace Autodesk.AutoCAD.AcCloudAccess
             // The task already holds its result, so awaiting it yields null at once without a
             // thread switch.
             promise.SetResult(null);
-            IFileSystemItem result = await promise.Task;
-            return result;
+            return await promise.Task;
         }
 
         /// <summary>

@@ -68,15 +68,14 @@ namespace Autodesk.AutoCAD.AcCloudAccess
                             var serializer = new XmlSerializer(typeof(ApplicationPackage));
                             if (serializer.Deserialize(reader) is ApplicationPackage appPackage)
                             {
-                                if ((appPackage.AppVersion != null) && (!string.IsNullOrEmpty(appPackage.AppVersion)))
+                                if (!string.IsNullOrEmpty(appPackage.AppVersion))
                                 {
                                     AppVersion = appPackage.AppVersion;
                                     var productId = HostApplicationServices.Current.MachineRegistryProductRootKey;
-                                    RegistryKey reg = null;
                                     // If the product key is missing, reg is null and the next call
                                     // throws, and the catch below then skips the registry update
                                     // silently.
-                                    reg = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey(productId);
+                                    RegistryKey reg = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey(productId);
                                     reg = reg.OpenSubKey("WebMobile", true);
                                     if (reg == null)
                                         reg = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.OpenSubKey(productId, true).CreateSubKey("WebMobile");
